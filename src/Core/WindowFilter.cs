@@ -87,6 +87,9 @@ public class WindowFilter
             {
                 if (!input.StartsWith(parts[j], System.StringComparison.OrdinalIgnoreCase))
                     return false;
+                // A pattern with no star is an exact match, so the input may not go on past it.
+                if (isLast && !endsWithStar && input.Length != parts[j].Length)
+                    return false;
                 lastIndex = parts[j].Length;
             }
             else if (isLast && !endsWithStar)

@@ -57,29 +57,34 @@ public class App : IDisposable
 
     public void Stop() => _timer.Stop();
 
-    /// <summary>Arranges at once, even when the window set is unchanged.</summary>
+    /// <summary>Arranges at once, even when the window set is unchanged, and refreshes the tray.</summary>
     public void ForceUpdate()
     {
         _forceUpdate = true;
         Scan();
+        _tray.UpdateStatus();
     }
 
+    /// <summary>
+    /// Arranges when the window set has changed or an update was forced. The tray is refreshed only
+    /// then, since each refresh makes a new icon.
+    /// </summary>
     private void Scan()
     {
         if (IsPaused)
             return;
 
         var cells = BuildCells(out var workArea);
-        if (cells.Length > 0 && (_manager.Update(cells.Length) || _forceUpdate))
-        {
-            _forceUpdate = false;
-            if (_pinnedHandle != IntPtr.Zero && !_windows.IsWindow(_pinnedHandle))
-                _pinnedHandle = IntPtr.Zero;
-            var windows = _manager.CurrentWindows;
-            Log.Write(LogLevel.Debug, $"整列: {windows.Length} ウィンドウ / {cells.Length} セル");
-            nint pinned = Config.Current.IsPinInPlace ? _pinnedHandle : 0;
-            Apply(windows, WindowArranger.CalculateArrangement(windows, cells, Config.Current.IsActiveToTopLeft, pinned, workArea.Right));
-        }
+        if (cells.Length == 0 || !(_manager.Update(cells.Length) || _forceUpdate))
+            return;
+
+        _forceUpdate = false;
+        if (_pinnedHandle != IntPtr.Zero && !_windows.IsWindow(_pinnedHandle))
+            _pinnedHandle = IntPtr.Zero;
+        var windows = _manager.CurrentWindows;
+        Log.Write(LogLevel.Debug, $"整列: {windows.Length} ウィンドウ / {cells.Length} セル");
+        nint pinned = Config.Current.IsPinInPlace ? _pinnedHandle : 0;
+        Apply(windows, WindowArranger.CalculateArrangement(windows, cells, Config.Current.IsActiveToTopLeft, pinned, workArea.Right));
         _tray.UpdateStatus();
     }
 
@@ -157,10 +162,7 @@ public class App : IDisposable
     public void TogglePause()
     {
         IsPaused = !IsPaused;
-        if (IsPaused)
-            _tray.UpdateStatus();
-        else
-            ForceUpdate();
+        ForceUpdate();
     }
 
     public void ToggleActiveToTopLeft()

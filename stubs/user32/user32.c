@@ -227,14 +227,16 @@ HWND GetParent(HWND hWnd)
     return owner;
 }
 
+/* Override-redirect windows are popups (menus, tooltips), which carry no text on Windows. */
 int GetWindowTextW(HWND hWnd, WCHAR *text, int max)
 {
     Window w = toplevel(hWnd);
+    XWindowAttributes a;
     unsigned long n;
     int length;
     if (max > 0)
         text[0] = 0;
-    if (!w)
+    if (!w || !XGetWindowAttributes(dpy, w, &a) || a.override_redirect)
         return 0;
     unsigned char *name = property(w, "_NET_WM_NAME", XInternAtom(dpy, "UTF8_STRING", False), &n);
     if (name) {
@@ -256,6 +258,7 @@ int GetWindowTextW(HWND hWnd, WCHAR *text, int max)
     return length;
 }
 
+/* A dock (the desktop's panel) is what Windows calls the taskbar, Shell_TrayWnd. */
 int GetClassNameW(HWND hWnd, WCHAR *name, int max)
 {
     Window w = toplevel(hWnd);
@@ -263,6 +266,8 @@ int GetClassNameW(HWND hWnd, WCHAR *name, int max)
     int length = 0;
     if (max > 0)
         name[0] = 0;
+    if (w && has_atom(w, "_NET_WM_WINDOW_TYPE", "_NET_WM_WINDOW_TYPE_DOCK"))
+        return to_utf16((const unsigned char *)"Shell_TrayWnd", name, max);
     if (w && XGetClassHint(dpy, w, &hint))
         length = to_utf16((unsigned char *)hint.res_class, name, max);
     if (hint.res_name)

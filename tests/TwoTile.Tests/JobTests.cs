@@ -37,6 +37,17 @@ public class JobTests
     }
 
     [Fact]
+    public void Start_ASecondStartEndsAtOnce()
+    {
+        using var first = new Mutex(true, AppInfo.SingleInstanceMutexName, out bool created);
+        Assert.True(created);
+
+        var second = Task.Run(() => typeof(App).Assembly.EntryPoint!.Invoke(null, null));
+
+        Assert.True(second.Wait(5000));
+    }
+
+    [Fact]
     public void AutoArrange_UsesTheAutoGridWithinTheMarginsAndSkipsFixedWindows()
     {
         using var left = Desktop.Open("auto-left", 50, 50);
@@ -284,6 +295,7 @@ public class JobTests
         Assert.Contains("利用規約", text);
         Assert.Contains("サードパーティ通知", text);
         Assert.DoesNotContain("<", text);
+        Assert.NotNull(AppInfo.AppIcon);
         Assert.Equal(AppInfo.AppIcon, help.Icon);
     }
 

@@ -62,7 +62,7 @@ internal static class GridPresetOrder
         // margins decide their order.
         if (string.IsNullOrEmpty(preset.Mode)) return (0, 0, 0);
 
-        var (rows, columns) = GridLayout.ParseMode(preset.Mode);
+        var (columns, rows) = GridLayout.ParseMode(preset.Mode);
         // Modes whose rows or columns do not parse to a positive number go to group 2 at the end,
         // with equal keys, so margins, mode text and original order decide among them.
         return rows <= 0 || columns <= 0

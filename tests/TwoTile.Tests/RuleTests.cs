@@ -27,7 +27,7 @@ public class RuleTests
     }
 
     [Fact]
-    public void PresetOrder_SortPutsAutoFirstThenManualByGridThenUnreadable()
+    public void PresetOrder_SortPutsAutoFirstThenManualByRowsAndColumnsThenUnreadable()
     {
         var presets = new List<GridPreset>
         {
@@ -36,7 +36,7 @@ public class RuleTests
 
         GridPresetOrder.Sort(presets);
 
-        Assert.Equal(new[] { ("", 0), ("", 10), ("1x2", 0), ("2x1", 0), ("2", 5), ("3x2", 0), ("bad", 0) },
+        Assert.Equal(new[] { ("", 0), ("", 10), ("2x1", 0), ("2", 5), ("1x2", 0), ("3x2", 0), ("bad", 0) },
             presets.Select(p => (p.Mode, p.LeftMargin)));
     }
 

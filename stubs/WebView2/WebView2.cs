@@ -76,11 +76,14 @@ namespace Microsoft.Web.WebView2.WinForms
 
         private static string ToPlainText(string html)
         {
+            // White space folds as in HTML; a row or list item ends its line, other blocks a paragraph.
             var text = Regex.Replace(html, @"<(head|style|script)\b.*?</\1\s*>", "", RegexOptions.Singleline | RegexOptions.IgnoreCase);
-            text = Regex.Replace(text, @"<(br|/p|/h[1-6]|/li|/tr|/pre|/blockquote|hr)\b[^>]*>", "\n", RegexOptions.IgnoreCase);
+            text = Regex.Replace(text, @"\s+", " ");
+            text = Regex.Replace(text, @"<(br|/li|/tr)\b[^>]*>", "\n", RegexOptions.IgnoreCase);
+            text = Regex.Replace(text, @"<(/p|/h[1-6]|/table|/ul|/ol|/pre|/blockquote|hr)\b[^>]*>", "\n\n", RegexOptions.IgnoreCase);
             text = WebUtility.HtmlDecode(Regex.Replace(text, "<[^>]*>", ""));
-            text = Regex.Replace(text, @"[ \t]*\n\s*\n\s*", "\n\n").Trim();
-            return text.Replace("\n", "\r\n");
+            text = Regex.Replace(text, @" *\n *", "\n");
+            return Regex.Replace(text, @"\n{3,}", "\n\n").Trim().Replace("\n", "\r\n");
         }
     }
 }

@@ -6,7 +6,7 @@ namespace TwoTile.Services;
 /// </summary>
 public class Logger
 {
-    public const int MaxEntries = 1000;
+    private const int MaxEntries = 1000;
     private readonly List<string> _entries = new();
 
     public bool IsDebug { get; set; }

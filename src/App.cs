@@ -61,22 +61,22 @@ public class App : IDisposable
     public void ForceUpdate()
     {
         _forceUpdate = true;
-        Scan();
-        _tray.UpdateStatus();
+        if (!Scan())
+            _tray.UpdateStatus();
     }
 
     /// <summary>
     /// Arranges when the window set has changed or an update was forced. The tray is refreshed only
-    /// then, since each refresh makes a new icon.
+    /// then, since each refresh makes a new icon. Returns whether it arranged.
     /// </summary>
-    private void Scan()
+    private bool Scan()
     {
         if (IsPaused)
-            return;
+            return false;
 
         var cells = BuildCells(out var workArea);
         if (cells.Length == 0 || !(_manager.Update(cells.Length) || _forceUpdate))
-            return;
+            return false;
 
         _forceUpdate = false;
         if (_pinnedHandle != IntPtr.Zero && !_windows.IsWindow(_pinnedHandle))
@@ -86,6 +86,7 @@ public class App : IDisposable
         nint pinned = Config.Current.IsPinInPlace ? _pinnedHandle : 0;
         Apply(windows, WindowArranger.CalculateArrangement(windows, cells, Config.Current.IsActiveToTopLeft, pinned, workArea.Right));
         _tray.UpdateStatus();
+        return true;
     }
 
     /// <summary>

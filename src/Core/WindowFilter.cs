@@ -94,7 +94,8 @@ public class WindowFilter
             }
             else if (isLast && !endsWithStar)
             {
-                if (!input.EndsWith(parts[j], System.StringComparison.OrdinalIgnoreCase))
+                // The suffix may not overlap what the earlier pieces matched.
+                if (input.Length - parts[j].Length < lastIndex || !input.EndsWith(parts[j], System.StringComparison.OrdinalIgnoreCase))
                     return false;
             }
             else

@@ -117,9 +117,9 @@ public class ExclusionDialog : ScaledForm
     {
         var title = _titleInput.Text.Trim();
         var cls = _classInput.Text.Trim();
-        // A rule needs at least one non-blank pattern; a blank side becomes "*", so typing only a
-        // title gives a rule for that title with any class.
-        if (string.IsNullOrEmpty(title) && string.IsNullOrEmpty(cls)) return;
+        // A rule needs a title or a class other than the default "*"; a blank side becomes "*", so
+        // typing only a title gives a rule for that title with any class.
+        if (string.IsNullOrEmpty(title) && (string.IsNullOrEmpty(cls) || cls == "*")) return;
         if (string.IsNullOrEmpty(title)) title = "*";
         if (string.IsNullOrEmpty(cls)) cls = "*";
 
@@ -146,7 +146,7 @@ public class ExclusionDialog : ScaledForm
         var cls = _classInput.Text.Trim();
         // Same blank handling as the ignore rule; the width always comes from the numeric field,
         // already kept within its range.
-        if (string.IsNullOrEmpty(title) && string.IsNullOrEmpty(cls)) return;
+        if (string.IsNullOrEmpty(title) && (string.IsNullOrEmpty(cls) || cls == "*")) return;
         if (string.IsNullOrEmpty(title)) title = "*";
         if (string.IsNullOrEmpty(cls)) cls = "*";
 

@@ -304,8 +304,11 @@ namespace TwoTile.UI
         private void LoadPresets()
         {
             // The whole list is rebuilt on every change; enabling of the up and down buttons
-            // depends on each row's index, so partial updates would leave stale states.
+            // depends on each row's index, so partial updates would leave stale states. The old
+            // rows are disposed with their buttons.
+            var oldRows = _presetPanel.Controls.Cast<Control>().ToList();
             _presetPanel.Controls.Clear();
+            oldRows.ForEach(row => row.Dispose());
 
             foreach (var preset in _presets)
             {
@@ -378,6 +381,7 @@ namespace TwoTile.UI
                     ForeColor = Color.Red,
                     Font = new Font(Font.FontFamily, 8f, FontStyle.Bold)
                 };
+                btnDel.Disposed += (_, _) => btnDel.Font.Dispose();
                 btnDel.Click += (_, _) =>
                 {
                     // Removes the captured preset object itself, then redraws so the neighbouring

@@ -2,6 +2,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using TwoTile.Core;
 using TwoTile.Models;
+using TwoTile.Win32;
 
 namespace TwoTile.UI;
 
@@ -40,8 +41,12 @@ public class TrayIcon : IDisposable
     /// <summary>トレイアイコンとツールチップを現在の状態に合わせて更新する。</summary>
     public void UpdateStatus()
     {
-        // A new icon is built on every status update, and the old one is not disposed here.
+        // A new icon is built on every status update; the old one and its HICON are freed once
+        // it is replaced.
+        var oldIcon = _notifyIcon.Icon;
         _notifyIcon.Icon = CreateIcon(_app.IsPaused);
+        NativeMethods.DestroyIcon(oldIcon.Handle);
+        oldIcon.Dispose();
         _notifyIcon.Text = BuildTooltip();
     }
 
@@ -311,8 +316,8 @@ public class TrayIcon : IDisposable
             g.FillRectangle(brush1, startX, startY, barWidth, barHeight);
             g.FillRectangle(brush2, startX + barWidth + gap, startY, barWidth, barHeight);
 
-            // The icon is made from an HICON handle created by GetHicon, and that handle is not
-            // freed here.
+            // The icon is made from an HICON handle created by GetHicon; UpdateStatus frees it when
+            // the icon is replaced.
             return Icon.FromHandle(bitmap.GetHicon());
         }
     }

@@ -1,8 +1,9 @@
 /*
  * Stand-in for Windows' user32.dll on machines without a Windows desktop.
  *
- * A small library over Xlib, built to libuser32.so; Mono loads it for
- * [DllImport("user32.dll")] when it sits beside the calling assembly. It exports
+ * A small library over Xlib (and libgdiplus for icons), built to libuser32.so;
+ * Mono loads it for [DllImport("user32.dll")] when it sits beside the calling
+ * assembly. It exports
  * the functions src/Win32/NativeMethods.cs imports, with their Win32 signatures:
  * BOOL is int, an HWND is an X window id, text is UTF-16. It is written for a bare
  * X server with no window manager, where the top-level windows are the root's
@@ -392,4 +393,13 @@ BOOL FlashWindowEx(FLASHWINFO *info)
         XFree(hints);
     XSync(dpy, False);
     return was_urgent;
+}
+
+/* Under Mono an HICON from Bitmap.GetHicon is a libgdiplus image of its own, which
+ * Icon.FromHandle copies; freeing it is what DestroyIcon does on Windows. */
+int GdipDisposeImage(void *image);
+
+BOOL DestroyIcon(void *icon)
+{
+    return icon && GdipDisposeImage(icon) == 0;
 }

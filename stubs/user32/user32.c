@@ -3,8 +3,8 @@
  *
  * A small library over Xlib (and libgdiplus for icons), built to libuser32.so;
  * Mono loads it for [DllImport("user32.dll")] when it sits beside the calling
- * assembly. It exports
- * the functions src/Win32/NativeMethods.cs imports, with their Win32 signatures:
+ * assembly. It exports the functions src/Win32/NativeMethods.cs imports, with
+ * their Win32 signatures:
  * BOOL is int, an HWND is an X window id, text is UTF-16. It is written for a bare
  * X server with no window manager, where the top-level windows are the root's
  * children. A top-level window whose only child is unnamed is reported by that

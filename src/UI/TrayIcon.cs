@@ -11,7 +11,7 @@ public class TrayIcon : IDisposable
     private readonly NotifyIcon _notifyIcon;
     private readonly App _app;
     private ToolStripMenuItem? _pauseItem;
-    private ToolStripMenuItem? _firstItem;
+    private ToolStripMenuItem? _activeToTopLeftItem;
     private ToolStripMenuItem? _pinItem;
     private ToolStripMenuItem? _startupItem;
     private ToolStripMenuItem? _debugItem;
@@ -145,13 +145,13 @@ public class TrayIcon : IDisposable
         menu.Items.Add(_pauseItem);
 
         // アクティブを左上に
-        _firstItem = new ToolStripMenuItem("アクティブを左上に (Active to Top-Left)")
+        _activeToTopLeftItem = new ToolStripMenuItem("アクティブを左上に (Active to Top-Left)")
         {
             Checked = config.IsActiveToTopLeft,
             CheckOnClick = true
         };
-        _firstItem.Click += (_, _) => _app.ToggleActiveToTopLeft();
-        menu.Items.Add(_firstItem);
+        _activeToTopLeftItem.Click += (_, _) => _app.ToggleActiveToTopLeft();
+        menu.Items.Add(_activeToTopLeftItem);
 
         // トップをその場に固定
         var pinned = _app.PinnedWindowTitle;

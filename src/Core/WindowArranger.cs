@@ -101,18 +101,18 @@ public class WindowArranger
         // gives way.
         for (int j = 0; j < currentIndex; j++)
         {
-            int left1 = RightMarginInTerritory(x, midY, territories[j]);
-            if (left1 > 0)
+            int leftOverlap = RightMarginInTerritory(x, midY, territories[j]);
+            if (leftOverlap > 0)
             {
-                x += left1;
-                width -= left1;
+                x += leftOverlap;
+                width -= leftOverlap;
             }
             // Uses the x already moved by the left trim, so the right edge tested is x + width
             // after that trim.
-            int left2 = LeftMarginInTerritory(x + width, midY, territories[j]);
-            if (left2 > 0)
+            int rightOverlap = LeftMarginInTerritory(x + width, midY, territories[j]);
+            if (rightOverlap > 0)
             {
-                width -= left2;
+                width -= rightOverlap;
             }
         }
 
@@ -219,16 +219,16 @@ public class WindowArranger
         var windowCenter = new Point(
             win0.Bounds.X + win0.Bounds.Width / 2,
             win0.Bounds.Y + win0.Bounds.Height / 2);
-        int workCenterIdx = SearchNearestGrid(windowCenter, cells, used);
+        int nearestIdx = SearchNearestGrid(windowCenter, cells, used);
         // The nearest cell is blocked only briefly so the second search finds the runner-up. With
         // a single cell, gridIdx falls back to that cell.
-        used[workCenterIdx] = true;
+        used[nearestIdx] = true;
         int gridIdx = SearchNearestGrid(windowCenter, cells, used);
         if (gridIdx < 0)
-            gridIdx = workCenterIdx;
+            gridIdx = nearestIdx;
         // Freeing it lets a later window, usually the one from the target cell, move into window
         // 0's old cell; together this is the swap.
-        used[workCenterIdx] = false; // Unreserve so other windows can use it
+        used[nearestIdx] = false; // Unreserve so other windows can use it
         used[gridIdx] = true;
         var adjusted0 = AdjustForTerritories(win0.MinWidth, cells[gridIdx], territories, 0, screenWidth);
         territories[0] = adjusted0;

@@ -322,11 +322,11 @@ namespace TwoTile.UI
                     Padding = new Padding(0)
                 };
 
-                string padded = GridPresetDisplayFormatter.Format(preset, null);
+                string label = GridPresetDisplayFormatter.Format(preset, null);
 
                 var btnApply = new Button
                 {
-                    Text = padded,
+                    Text = label,
                     Width = 155,
                     Height = 26,
                     Location = new Point(0, 2),
@@ -339,14 +339,14 @@ namespace TwoTile.UI
                 btnApply.Click += (_, _) =>
                 {
                     _modeInput.Text = preset.Mode;
-                    _leftMarginTrackBar.Value = Math.Min(preset.LeftMargin, 800);
-                    _rightMarginTrackBar.Value = Math.Min(preset.RightMargin, 800);
+                    _leftMarginTrackBar.Value = Math.Min(preset.LeftMargin, _leftMarginTrackBar.Maximum);
+                    _rightMarginTrackBar.Value = Math.Min(preset.RightMargin, _rightMarginTrackBar.Maximum);
                 };
 
                 var btnUp = new Button
                 {
                     Text = "↑",
-                    AccessibleName = $"{padded}を上へ移動",
+                    AccessibleName = $"{label}を上へ移動",
                     Width = 26,
                     Height = 26,
                     Location = new Point(160, 2),
@@ -361,7 +361,7 @@ namespace TwoTile.UI
                 var btnDown = new Button
                 {
                     Text = "↓",
-                    AccessibleName = $"{padded}を下へ移動",
+                    AccessibleName = $"{label}を下へ移動",
                     Width = 26,
                     Height = 26,
                     Location = new Point(188, 2),
@@ -432,8 +432,8 @@ namespace TwoTile.UI
         {
             // A mode that normalizes to empty means auto mode: the grid is computed from the
             // max-split and max-cell inputs instead.
-            string rawMode = GridLayout.NormalizeMode(_modeInput.Text.Trim());
-            if (string.IsNullOrEmpty(rawMode))
+            string normalizedMode = GridLayout.NormalizeMode(_modeInput.Text.Trim());
+            if (string.IsNullOrEmpty(normalizedMode))
             {
                 var (maxCols, maxRows) = GridLayout.ParseMode(_maxNGridInput.Text);
                 var (cellMaxW, cellMaxH) = GridLayout.ParseMode(_maxGridSizeInput.Text);
@@ -455,13 +455,13 @@ namespace TwoTile.UI
                 _previewLabel.Text = $"✨ 自動モード ({bestCols} × {bestRows} に決定予定)\n" +
                                     $"Max: {maxCols}x{maxRows}, MaxCell: {cellMaxW}x{cellMaxH} として計算";
             }
-            else if (rawMode == "0")
+            else if (normalizedMode == "0")
             {
                 _previewLabel.Text = "⏸ 整列無効\n手動で有効にするまでウィンドウは整列されません。";
             }
             else
             {
-                var (c, r) = GridLayout.ParseMode(rawMode);
+                var (c, r) = GridLayout.ParseMode(normalizedMode);
                 // Only a positive count on both axes is a usable manual grid; anything else is
                 // reported as invalid input.
                 if (c > 0 && r > 0)

@@ -25,7 +25,7 @@ public static class AppInfo
                 return null;
 
             // Copy into a MemoryStream so the Icon owns the data
-            var ms = new System.IO.MemoryStream();
+            var ms = new MemoryStream();
             // The resource stream is released only after the copy, and the MemoryStream stays open
             // because the icon reads from it.
             stream.CopyTo(ms);

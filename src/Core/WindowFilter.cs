@@ -85,7 +85,7 @@ public class WindowFilter
 
             if (isFirst && !startsWithStar)
             {
-                if (!input.StartsWith(parts[j], System.StringComparison.OrdinalIgnoreCase))
+                if (!input.StartsWith(parts[j], StringComparison.OrdinalIgnoreCase))
                     return false;
                 // A pattern with no star is an exact match, so the input may not go on past it.
                 if (isLast && !endsWithStar && input.Length != parts[j].Length)
@@ -95,14 +95,14 @@ public class WindowFilter
             else if (isLast && !endsWithStar)
             {
                 // The suffix may not overlap what the earlier pieces matched.
-                if (input.Length - parts[j].Length < lastIndex || !input.EndsWith(parts[j], System.StringComparison.OrdinalIgnoreCase))
+                if (input.Length - parts[j].Length < lastIndex || !input.EndsWith(parts[j], StringComparison.OrdinalIgnoreCase))
                     return false;
             }
             else
             {
                 // Only the first match is taken, with no backtracking. A null input throws here or
                 // in the StartsWith or EndsWith calls.
-                int index = input.IndexOf(parts[j], lastIndex, System.StringComparison.OrdinalIgnoreCase);
+                int index = input.IndexOf(parts[j], lastIndex, StringComparison.OrdinalIgnoreCase);
                 if (index < 0)
                     return false;
                 lastIndex = index + parts[j].Length;

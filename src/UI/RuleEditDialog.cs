@@ -40,23 +40,23 @@ public class RuleEditDialog : ScaledForm
         MinimizeBox = false;
         // The height must track the width row: 116 fits the buttons at y=75, and 151 fits them
         // after they move down to y=110.
-        ClientSize = new System.Drawing.Size(385, width.HasValue ? 151 : 116);
-        Font = new System.Drawing.Font("Yu Gothic UI", 9F);
+        ClientSize = new Size(385, width.HasValue ? 151 : 116);
+        Font = new Font("Yu Gothic UI", 9F);
 
-        var titleLabel = new Label { Text = "タイトル:", Location = new System.Drawing.Point(15, 18), AutoSize = true };
+        var titleLabel = new Label { Text = "タイトル:", Location = new Point(15, 18), AutoSize = true };
         Controls.Add(titleLabel);
-        _titleInput = new TextBox { Text = titlePattern, Location = new System.Drawing.Point(80, 15), Width = 290 };
+        _titleInput = new TextBox { Text = titlePattern, Location = new Point(80, 15), Width = 290 };
         Controls.Add(_titleInput);
 
-        var classLabel = new Label { Text = "クラス:", Location = new System.Drawing.Point(15, 48), AutoSize = true };
+        var classLabel = new Label { Text = "クラス:", Location = new Point(15, 48), AutoSize = true };
         Controls.Add(classLabel);
-        _classInput = new TextBox { Text = classPattern, Location = new System.Drawing.Point(80, 45), Width = 290 };
+        _classInput = new TextBox { Text = classPattern, Location = new Point(80, 45), Width = 290 };
         Controls.Add(_classInput);
 
         var buttonY = 75;
         if (width.HasValue)
         {
-            var widthLabel = new Label { Text = "幅 (px):", Location = new System.Drawing.Point(15, buttonY + 3), AutoSize = true };
+            var widthLabel = new Label { Text = "幅 (px):", Location = new Point(15, buttonY + 3), AutoSize = true };
             Controls.Add(widthLabel);
             // NumericUpDown throws if Value falls outside Minimum..Maximum, so a stored width
             // below 100 or above 5000 will fail here.
@@ -65,7 +65,7 @@ public class RuleEditDialog : ScaledForm
                 Minimum = 100,
                 Maximum = 5000,
                 Value = width.Value,
-                Location = new System.Drawing.Point(80, buttonY),
+                Location = new Point(80, buttonY),
                 Width = 100
             };
             Controls.Add(_widthInput);
@@ -73,10 +73,10 @@ public class RuleEditDialog : ScaledForm
             buttonY += 35;
         }
 
-        var okBtn = new Button { Text = "OK", DialogResult = DialogResult.OK, Location = new System.Drawing.Point(210, buttonY), Width = 75 };
+        var okBtn = new Button { Text = "OK", DialogResult = DialogResult.OK, Location = new Point(210, buttonY), Width = 75 };
         Controls.Add(okBtn);
 
-        var cancelBtn = new Button { Text = "キャンセル", DialogResult = DialogResult.Cancel, Location = new System.Drawing.Point(295, buttonY), Width = 75 };
+        var cancelBtn = new Button { Text = "キャンセル", DialogResult = DialogResult.Cancel, Location = new Point(295, buttonY), Width = 75 };
         Controls.Add(cancelBtn);
 
         AcceptButton = okBtn;

@@ -58,8 +58,7 @@ public class HelpWindow : ScaledForm
                 HelpDocument.LoadEmbedded(HelpDocument.TermsResource),
                 HelpDocument.LoadEmbedded(HelpDocument.NoticesResource));
 
-            string htmlContent = WrapHtml(body);
-            _webView.NavigateToString(htmlContent);
+            _webView.NavigateToString(WrapHtml(body));
         }
         catch (Exception ex)
         {

@@ -207,11 +207,6 @@ public class ExclusionDialog : ScaledForm
             _specialList.Items.Add($"[{r.ClassPattern}] {r.TitlePattern} → {r.Width}px");
     }
 
-    protected override void Dispose(bool disposing)
-    {
-        base.Dispose(disposing);
-    }
-
     /// <summary>このダイアログ以外で最前面にある実ウィンドウの情報を取得する。</summary>
     private void PickForegroundWindow()
     {
